@@ -1,0 +1,7 @@
+/*
+ * Immutable value identifying one patch; with-expressions copy it rather than modify it.
+ */
+namespace MmmStudio
+{
+    readonly record struct MidiPatch(int Bank, int Program, bool Percussion);
+}
