@@ -62,7 +62,7 @@ sealed class MidiDocument
         string? firstTitle = file.Tracks == 0
             ? null
             : SongInfo.Clean(file.Events[0].OfType<TextEvent>().FirstOrDefault(evt =>
-                evt.MetaEventType == MetaEventType.TrackSequenceName)?.Text);
+                evt.MetaEventType == MetaEventType.SequenceTrackName)?.Text);
         SongTitle = tagTitle ?? firstTitle;
         SongArtist = FindTag(text, "Artist", "Artista", "Performer");
         timingEvents = allEvents
@@ -401,6 +401,12 @@ sealed class MidiDocument
         internal MidiPatch? PatchOverride { get; set; }
         internal int? VolumeOverride { get; set; }
         internal int? PanOverride { get; set; }
+        internal bool HasOverrides => PatchOverride is not null || VolumeOverride is not null || PanOverride is not null;
+        /// <summary>
+        /// A melodic patch, volume or pan override changes the track's own channels, so they are
+        /// moved away from channels that untouched tracks share.
+        /// </summary>
+        internal bool HasMelodicOverrides => PatchOverride?.Percussion is false || VolumeOverride is not null || PanOverride is not null;
         /// <summary>
         /// Reads the first controller value at tick 0, falling back to 100 for volume and 64 for
         /// pan.
@@ -499,7 +505,7 @@ sealed class MidiDocument
             this.original = original;
             Number = index + 1;
             Name = original.OfType<TextEvent>().FirstOrDefault(evt =>
-                evt.MetaEventType == MetaEventType.TrackSequenceName)?.Text;
+                evt.MetaEventType == MetaEventType.SequenceTrackName)?.Text;
             foreach (var on in original.OfType<NoteOnEvent>())
             {
                 if (on.Velocity == 0 || on.OffEvent is not { } off)

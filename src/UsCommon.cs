@@ -21,3 +21,4 @@ record Part(string Name, int Slot, List<Note> Notes, int? InstrumentProgram = nu
         _ => 0,
     };
 }
+record Draft(int Tempo, double Seconds, List<Part> Parts);
