@@ -86,7 +86,7 @@ internal static class Analyzer
         // first frames still contain leading zeros. previous holds the prior frame's log
         // magnitudes for the flux calculation.
         float[] rolling = new float[Window], previous = new float[Window / 2];
-        var fft = new Complex[Window]; int last = -1;
+        var fft = new NAudio.Dsp.Complex[Window]; int last = -1;
         while (true)
         {
             Array.Copy(rolling, Hop, rolling, 0, Window - Hop); int filled = 0;

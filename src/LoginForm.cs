@@ -34,13 +34,13 @@ internal sealed class LoginForm : Form
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, Padding = new Padding(18, 8, 18, 10) };
         foreach (var height in new[] { 39, 23, 31, 34, 45 }) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
         layout.Controls.Add(Ui.Label("Accesso amministratore", false, 19f), 0, 0);
-        layout.Controls.Add(Ui.Label("Password", bold: false, size: 10f), 0, 1);
+        layout.Controls.Add(Ui.Label("Password", muted: false, size: 10f), 0, 1);
         var password = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, MaxLength = 256, AccessibleName = L.Text("Password") };
         layout.Controls.Add(password, 0, 2);
         var message = Ui.Label("", true, 10f);
         layout.Controls.Add(message, 0, 3);
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-        var signIn = Ui.Button("Accedi", width: 105, accent: true);
+        var signIn = Ui.Button("Accedi", width: 105, primary: true);
         var cancel = Ui.Button("Annulla", width: 95);
         signIn.Enabled = false;
         cancel.DialogResult = DialogResult.Cancel;

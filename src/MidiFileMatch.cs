@@ -44,7 +44,7 @@ internal readonly record struct MidiFileMatch(string? FilePath, bool Ambiguous)
         {
             RecurseSubdirectories = true,
             IgnoreInaccessible = true,
-            AttributesToSkip = FileAttributes.None
+            AttributesToSkip = 0
         };
         var entries = new FileSystemEnumerable<string>(
             outputDirectory,

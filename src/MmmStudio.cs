@@ -201,7 +201,7 @@ namespace MmmStudio
         {
             using var dialog = new FolderBrowserDialog()
             {
-                Description = L.Text(title), UseDescriptionForTitle = true,
+                Description = L.Text(title),
                 SelectedPath = Directory.Exists(start) ? start : "",
                 ShowNewFolderButton = true
             };

@@ -33,7 +33,7 @@ static class Mp3LibrarySearch
                 RecurseSubdirectories = true,
                 IgnoreInaccessible = true,
                 // Skip nothing here; reparse directories are kept out of the recursion below.
-                AttributesToSkip = FileAttributes.None
+                AttributesToSkip = 0
             })
         {
             ShouldIncludePredicate = (ref FileSystemEntry entry) =>

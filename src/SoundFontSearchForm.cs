@@ -26,8 +26,8 @@ internal sealed class SoundFontSearchForm : Form {
     /// </summary>
     private readonly string folder;
     private readonly TextBox query = new() { Dock = DockStyle.Fill };
-    private readonly TextBox link = new() { Dock = DockStyle.Fill, PlaceholderText = "https://" };
-    private readonly TextBox torrent = new() { Dock = DockStyle.Fill, PlaceholderText = "magnet: / https://" };
+    private readonly TextBox link = new() { Dock = DockStyle.Fill };
+    private readonly TextBox torrent = new() { Dock = DockStyle.Fill };
     private readonly Label status = Ui.Label("", true, 10f);
     private readonly Button download = Ui.Button("Scarica e carica", 170, true, "↓");
     private readonly Button cancel = Ui.Button("Chiudi", 105, false, "✕");
