@@ -171,7 +171,7 @@ internal static class L
         ["Generazione MMM e MIDI avviata…"] = "Creating the MMM project and MIDI file…",
         ["Generazione interrotta."] = "Project creation stopped.",
         ["Gli strumenti di conversione non sono ancora disponibili. Completa l’installazione e riprova."] = "The conversion tools are unavailable. Complete the installation and try again.",
-        ["Guida a LORVETRO MMM Studio"] = "LORVETRO MMM Studio guide",
+        ["Guida a FT MMM Studio"] = "FT MMM Studio guide",
         ["Editor MIDI"] = "MIDI editor",
         ["Apri MIDI…"] = "Open MIDI…",
         ["Salva MIDI…"] = "Save MIDI…",
@@ -288,7 +288,7 @@ internal static class L
         ["Impossibile ripristinare il progetto dopo un errore di salvataggio. Cartella di recupero: {0}"] = "Could not restore the project after a save error. Recovery folder: {0}",
         ["Generazione completata.\n\n{0}\n{1}\n\nCorsie: {2}\nTempo: {3} BPM"] = "Export complete.\n\n{0}\n{1}\n\nTracks: {2}\nTempo: {3} BPM",
         ["A cosa serve"] = "What it does",
-        ["LORVETRO MMM Studio analizza l’MP3 selezionato e propone corsie MIDI modificabili. Puoi salvarle in un progetto MAGIX Music Maker (.MMM) e in un file MIDI SMF Tipo 1 (.mid). In Impostazioni puoi attivare Dettato per riconoscere più strumenti. Le parti sono stime e le voci riconosciute vengono escluse."] = "LORVETRO MMM Studio analyzes the selected MP3 and suggests editable MIDI tracks. Save them as a MAGIX Music Maker project (.MMM) and an SMF Type 1 MIDI file (.mid). Enable Dettato in Settings to recognize more instruments. Parts are estimates and recognized vocal tracks are excluded.",
+        ["FT MMM Studio analizza l’MP3 selezionato e propone corsie MIDI modificabili. Puoi salvarle in un progetto MAGIX Music Maker (.MMM) e in un file MIDI SMF Tipo 1 (.mid). In Impostazioni puoi attivare Dettato per riconoscere più strumenti. Le parti sono stime e le voci riconosciute vengono escluse."] = "FT MMM Studio analyzes the selected MP3 and suggests editable MIDI tracks. Save them as a MAGIX Music Maker project (.MMM) and an SMF Type 1 MIDI file (.mid). Enable Dettato in Settings to recognize more instruments. Parts are estimates and recognized vocal tracks are excluded.",
         ["1. Imposta le cartelle"] = "1. Set up folders",
         ["Apri Impostazioni, scegli la Cartella MP3 e la Cartella MMM, poi premi Salva. La cartella Music Maker è facoltativa. Usa Sfoglia nella schermata principale per cambiare cartella. Al riavvio ritrovi l’ultima cartella aperta."] = "Open Settings, choose the MP3 and MMM folders, then click Save. The Music Maker folder is optional. Use Browse on the main screen to change folders. The last folder you opened is restored when you restart the app.",
         ["2. Scegli e ascolta il brano"] = "2. Choose and preview the track",
@@ -300,11 +300,11 @@ internal static class L
         ["5. Apri il progetto MMM o importa il file SMF"] = "5. Open the MMM project or import the SMF file",
         ["Puoi esportare entrambi i file su un PC privo di Music Maker. Apri il progetto .MMM in MAGIX Music Maker per modificare l’arrangiamento e i suoni. Importa il file .mid in un programma compatibile con SMF Tipo 1 per usare le note, le tracce e il tempo."] = "You can export both files on a PC without Music Maker. Open the .MMM project in MAGIX Music Maker to edit the arrangement and sounds. Import the .mid file into an SMF Type 1 compatible app to use the notes, tracks, and tempo.",
         ["Acquisisci un MP3 da YouTube Music"] = "Import an MP3 from YouTube Music",
-        ["Premi YouTube Music, apri il sito e copia il link del brano dal menu Condividi. Torna in LORVETRO MMM Studio, premi Incolla link e poi Salva MP3. Se mancano gli strumenti di conversione, l’app propone di installarli. La Cartella MP3 è la destinazione proposta. Puoi cambiare nome e cartella prima di confermare."] = "Click YouTube Music, open the site, and copy the track link from Share. Return to LORVETRO MMM Studio, click Paste link, and then Save MP3. If any conversion tools are missing, the app offers to install them. The MP3 folder is suggested by default. You can change the name and folder before confirming.",
+        ["Premi YouTube Music, apri il sito e copia il link del brano dal menu Condividi. Torna in FT MMM Studio, premi Incolla link e poi Salva MP3. Se mancano gli strumenti di conversione, l’app propone di installarli. La Cartella MP3 è la destinazione proposta. Puoi cambiare nome e cartella prima di confermare."] = "Click YouTube Music, open the site, and copy the track link from Share. Return to FT MMM Studio, click Paste link, and then Save MP3. If any conversion tools are missing, the app offers to install them. The MP3 folder is suggested by default. You can change the name and folder before confirming.",
         ["Segui il salvataggio"] = "Follow the import",
         ["Apri il singolo brano e copia il suo link da Condividi. La finestra distingue download, conversione e verifica. Quando vedi MP3 salvato, puoi chiudere. Gli strumenti che hanno completato il salvataggio vengono riutilizzati nei download successivi."] = "Copy the individual track link. The window shows download, conversion, and verification. Close it once you see MP3 saved. The tools that completed the save are reused on future downloads.",
         ["Area Amministratore"] = "Administrator area",
-        ["Premi il pulsante rotondo con l’icona di LORVETRO MMM Studio e inserisci la password. Qui puoi consultare la Cartella MP3 usata per i download."] = "Click the round LORVETRO MMM Studio icon and enter the password. Here you can see which MP3 folder is used for downloads.",
+        ["Premi il pulsante rotondo con l’icona di FT MMM Studio e inserisci la password. Qui puoi consultare la Cartella MP3 usata per i download."] = "Click the round FT MMM Studio icon and enter the password. Here you can see which MP3 folder is used for downloads.",
     };
 
     /// <summary>
