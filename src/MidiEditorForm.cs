@@ -26,6 +26,7 @@ internal sealed class MidiEditorForm : Form
     readonly NumericUpDown from = new() { DecimalPlaces = 1, Maximum = 100000, Width = 80 }, to = new() { DecimalPlaces = 1, Maximum = 100000, Width = 80 };
     readonly MidiTimeline timeline = new() { Dock = DockStyle.Fill };
     readonly MidiScoreView score = new(false) { Dock = DockStyle.Fill }, tab = new(true) { Dock = DockStyle.Fill };
+    readonly Button add = Ui.Button("Aggiungi nota", 130);
     readonly System.Windows.Forms.Timer clock = new() { Interval = 15 };
     readonly System.Diagnostics.Stopwatch watch = new();
     CancellationTokenSource? search;
@@ -37,6 +38,7 @@ internal sealed class MidiEditorForm : Form
     int next;
     double offset, rangeStart, rangeEnd;
     bool changed, loading;
+    int[] highlighted = [];
 
     internal MidiDocument? Document => document;
     internal bool Playing => clock.Enabled;
@@ -53,7 +55,7 @@ internal sealed class MidiEditorForm : Form
             root.RowStyles.Add(h == 0 ? new(SizeType.Percent, 100) : new(SizeType.Absolute, h));
         var open = Ui.Button("Apri MIDI…", 120); var save = Ui.Button("Salva MIDI…", 120, primary: true);
         var play = Ui.Button("Riproduci", 110, symbol: "▶"); var stop = Ui.Button("Ferma", 95, symbol: "■");
-        var library = Ui.Button("Apri libreria SoundFont", 210); var windows = Ui.Button("Usa Windows", 120); var ai = Ui.Button("Cerca con AI…", 130);
+        var library = Ui.Button("SoundFont…", 120); var windows = Ui.Button("Usa Windows", 120); var ai = Ui.Button("Cerca con AI…", 130);
         root.Controls.Add(Row(open, save, play, stop, library, windows, ai), 0, 0);
         var header = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
         header.Controls.Add(title); header.Controls.Add(details); root.Controls.Add(header, 0, 1);
@@ -65,7 +67,7 @@ internal sealed class MidiEditorForm : Form
         grid.Columns.Add(Column("Inizio (tick)", nameof(MidiEditorNote.Start))); grid.Columns.Add(Column("Durata (tick)", nameof(MidiEditorNote.Duration)));
         grid.Columns.Add(Column("Nota MIDI", nameof(MidiEditorNote.Pitch))); grid.Columns.Add(Column("Intensità", nameof(MidiEditorNote.Velocity)));
         grid.Columns.Add(Column("Canale", nameof(MidiEditorNote.Channel)));
-        var add = Ui.Button("Aggiungi nota", 130); var remove = Ui.Button("Elimina nota", 130);
+        var remove = Ui.Button("Elimina nota", 130);
         var reset = Ui.Button("Ripristina", 105);
         var middle = Column(Ui.Label("Note MIDI"), grid, Row(add, remove),
             Row(Ui.Label("Strumento"), instrument), Row(Ui.Label("Volume"), volume, Ui.Label("Panorama"), pan, reset));
@@ -86,7 +88,7 @@ internal sealed class MidiEditorForm : Form
         open.Click += (_, _) => { if (Discard()) { using var dialog = new OpenFileDialog { Filter = L.Text("File MIDI (*.mid;*.midi)|*.mid;*.midi") }; if (dialog.ShowDialog(this) == DialogResult.OK) Open(dialog.FileName); } };
         save.Click += (_, _) => { using var dialog = new SaveFileDialog { Filter = L.Text("File MIDI (*.mid;*.midi)|*.mid;*.midi"), FileName = file ?? "", OverwritePrompt = true }; if (document is not null && dialog.ShowDialog(this) == DialogResult.OK) Save(dialog.FileName); };
         play.Click += (_, _) => Play(); stop.Click += (_, _) => { Stop(); status.Text = L.Text("Riproduzione fermata."); };
-        library.Click += (_, _) => { using var dialog = new OpenFileDialog { Filter = "SoundFont (*.sf2)|*.sf2" }; if (dialog.ShowDialog(this) == DialogResult.OK) LoadSoundFont(dialog.FileName); };
+        library.Click += (_, _) => { using var dialog = new OpenFileDialog { Title = L.Text("Apri libreria SoundFont"), Filter = "SoundFont (*.sf2)|*.sf2" }; if (dialog.ShowDialog(this) == DialogResult.OK) LoadSoundFont(dialog.FileName); };
         windows.Click += (_, _) => { UseOutput(null, null); status.Text = L.Text("Sintetizzatore Windows"); };
         ai.Click += (_, _) =>
         {
@@ -102,7 +104,7 @@ internal sealed class MidiEditorForm : Form
         grid.CellValidating += (_, e) => e.Cancel = !ValidCell(e.ColumnIndex, e.FormattedValue?.ToString());
         grid.CellValueChanged += (_, _) => Changed();
         grid.DataError += (_, e) => e.Cancel = true;
-        instrument.SelectionChangeCommitted += (_, _) => { if (Active is { } t && instrument.SelectedItem is Patch p) { t.PatchOverride = p.Value; Changed(); } };
+        instrument.SelectedIndexChanged += (_, _) => { if (!loading && Active is { } t && instrument.SelectedItem is Patch p) { t.PatchOverride = p.Value; Changed(); } };
         volume.ValueChanged += (_, _) => { if (!loading && Active is { } t) { t.VolumeOverride = (int)volume.Value; Changed(); } };
         pan.ValueChanged += (_, _) => { if (!loading && Active is { } t) { t.PanOverride = (int)pan.Value; Changed(); } };
         reset.Click += (_, _) => { if (Active is { } t) { t.PatchOverride = null; t.VolumeOverride = null; t.PanOverride = null; Changed(); ShowTrack(); } };
@@ -183,9 +185,10 @@ internal sealed class MidiEditorForm : Form
         tracks.SelectedIndex = opened.Tracks.FindIndex(track => track.Number == selection?.ActiveTrack) is int i and >= 0 ? i : opened.Tracks.Count > 0 ? 0 : -1;
         loading = false;
         rangeStart = selection?.RangeStart ?? 0; rangeEnd = selection?.RangeEnd ?? opened.DurationSeconds(); offset = rangeStart;
-        if (selection?.SoundFontPath is { } font && font != soundFontPath) LoadSoundFont(font);
         ShowTrack(); ChecksChanged();
         status.Text = L.Text("Aperto: {0}", Path.GetFileName(path));
+        // A remembered SoundFont that no longer loads leaves its message in place of the line above.
+        if (selection?.SoundFontPath is { } font && font != soundFontPath) LoadSoundFont(font);
     }
 
     void Remember()
@@ -214,8 +217,7 @@ internal sealed class MidiEditorForm : Form
         instrument.Items.Clear();
         if (track is not null)
         {
-            var patch = track.PatchOverride ?? track.OriginalPatch(track.IsPercussion);
-            instrument.Items.Add(new Patch(L.Text("Timbro del file ({0})", patch.Program + 1), track.OriginalPatch(track.IsPercussion)));
+            instrument.Items.Add(new Patch(L.Text("Timbro del file ({0})", track.OriginalPatch(track.IsPercussion).Program + 1), null));
             if (soundFont is not null)
             {
                 var presets = soundFont.Presets.Where(p => p.BankNumber >= 128 == track.IsPercussion).ToList();
@@ -226,14 +228,18 @@ internal sealed class MidiEditorForm : Form
                 foreach (int kit in new[] { 0, 8, 16, 24, 25, 32, 40, 48, 56 }) instrument.Items.Add(new Patch(L.Text("Batteria · Canale 10") + " " + (kit + 1), new(128, kit, true)));
             else
                 for (int program = 0; program < 128; program++) instrument.Items.Add(new Patch((program + 1).ToString(), new(0, program, false)));
-            instrument.SelectedIndex = Math.Max(0, instrument.Items.Cast<Patch>().ToList().FindIndex(item => track.PatchOverride == item.Value && item != instrument.Items[0]));
+            // An override the current list lacks (a preset of a SoundFont no longer loaded) stays listed as saved.
+            if (track.PatchOverride is { } saved && !instrument.Items.Cast<Patch>().Any(item => item.Value == saved))
+                instrument.Items.Add(new Patch(L.Text("Preset salvato ({0})", $"{saved.Bank}:{saved.Program + 1}"), saved));
+            instrument.SelectedIndex = instrument.Items.Cast<Patch>().ToList().FindIndex(item => item.Value == track.PatchOverride);
             volume.Value = track.VolumeOverride ?? track.OriginalVolume; pan.Value = track.PanOverride ?? track.OriginalPan;
         }
+        add.Enabled = track?.CanAddNotes == true; highlighted = [];
         loading = false;
         score.SetTracks(document, Checked(), track); tab.SetTracks(document, Checked(), track);
     }
 
-    sealed record Patch(string Name, MidiPatch Value) { public override string ToString() => Name; }
+    sealed record Patch(string Name, MidiPatch? Value) { public override string ToString() => Name; }
 
     internal void AddNote()
     {
@@ -259,7 +265,7 @@ internal sealed class MidiEditorForm : Form
         var extension = Path.GetExtension(path).ToLowerInvariant();
         if (extension is not (".mid" or ".midi")) { status.Text = L.Text("Usa l’estensione .mid o .midi."); return; }
         try { document.Save(path, replace: true); }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
         { status.Text = error.Message; return; }
         file = path; changed = false; Remember();
         status.Text = L.Text("MIDI salvato: {0}", Path.GetFileName(path));
@@ -362,6 +368,17 @@ internal sealed class MidiEditorForm : Form
         bool limited = rangeStart > 0 || rangeEnd < duration - 0.01;
         timeline.UpdatePosition(duration, now, rangeStart, rangeEnd, limited);
         score.UpdatePosition(now, rangeStart, rangeEnd, Playing); tab.UpdatePosition(now, rangeStart, rangeEnd, Playing);
+        if (Playing && Active is { } track)
+        {
+            long tick = (long)document!.TickAt(now);
+            int[] sounding = Enumerable.Range(0, track.Notes.Count).Where(i => track.Notes[i].Start <= tick && tick < track.Notes[i].Start + track.Notes[i].Duration).ToArray();
+            if (!sounding.SequenceEqual(highlighted) && grid.Rows.Count == track.Notes.Count)
+            {
+                grid.ClearSelection(); foreach (int i in sounding) grid.Rows[i].Selected = true;
+                if (sounding.Length > 0) grid.FirstDisplayedScrollingRowIndex = sounding[0];
+                highlighted = sounding;
+            }
+        }
         loading = true;
         from.Value = (decimal)Math.Round(rangeStart, 1); to.Value = (decimal)Math.Round(rangeEnd, 1);
         loading = false;
