@@ -271,7 +271,7 @@ internal sealed class MidiScoreView : Control
 		if (document is null) return;
 		int top = tab ? Y(0) : Y(45), bottom = tab ? Y(Tuning.Length - 1) : Y(25), right = ClientSize.Width - Right;
 		double duration = document.DurationSeconds();
-		if (dragging || rangeStart > 0 || rangeEnd < duration - 1e-6)
+		if (dragging || rangeStart > 0 || rangeEnd < duration - 0.01)
 		{
 			int a = dragging ? Math.Min(mouseDownX ?? dragX, dragX) : Math.Clamp(X(document.TickAt(rangeStart)), Left, right);
 			int b = dragging ? Math.Max(mouseDownX ?? dragX, dragX) : Math.Clamp(X(document.TickAt(rangeEnd)), Left, right);
