@@ -44,18 +44,19 @@ public class YouTubeAudioTests
         var target = Path.Combine(folder, "out", "Prova brano 1.mp3");
         using var form = new ImportAudioForm(Path.Combine(folder, "out"));
         var timer = new System.Windows.Forms.Timer { Interval = 200 };
-        string? proposed = null; var clock = Stopwatch.StartNew();
+        string? proposed = null; bool done = false; var clock = Stopwatch.StartNew();
         timer.Tick += (_, _) => {
             foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray())
-                if (All(open).OfType<ComboBox>().FirstOrDefault() is { } name) { proposed = name.Text; name.Text = target; ((Button)open.AcceptButton).PerformClick(); }
+                if (All(open).OfType<ComboBox>().FirstOrDefault(box => box.DropDownStyle != ComboBoxStyle.DropDownList) is { } name) { proposed ??= name.Text; name.Text = target; ((Button)open.AcceptButton).PerformClick(); }
+                // Under Mono, Close on a message box can take the form with it: press the box's button instead.
+                else if (All(open).OfType<Button>().FirstOrDefault() is { } button) button.PerformClick();
                 else open.Close();
-            if (form.SavedFile is not null && Application.OpenForms.Count == 1 || clock.Elapsed.TotalSeconds > 60) form.Close();
+            done = form.SavedFile is not null && Application.OpenForms.Count <= 1;
         };
-        form.Shown += (_, _) => {
-            All(form).OfType<TextBox>().First().Text = "https://music.youtube.com/watch?v=" + Id;
-            All(form).OfType<Button>().First(button => button.Text == L.Text("Salva MP3…")).PerformClick(); timer.Start();
-        };
-        Application.Run(form);
+        form.Show(); Application.DoEvents();
+        All(form).OfType<TextBox>().First().Text = "https://music.youtube.com/watch?v=" + Id;
+        All(form).OfType<Button>().First(button => button.Text == L.Text("Salva MP3…")).PerformClick(); timer.Start();
+        while (!done && clock.Elapsed.TotalSeconds < 60) { Application.DoEvents(); Thread.Sleep(10); }
         timer.Dispose();
         Assert.That(proposed, Is.EqualTo("Prova brano 1.mp3"));
         Assert.That(form.SavedFile, Is.EqualTo(target), string.Join("|", All(form).OfType<Label>().Select(label => label.Text)));
