@@ -81,7 +81,7 @@ sealed class MainForm : Form
         var files = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Margin = new(0, 0, 12, 0) };
         files.RowStyles.Add(new(SizeType.Absolute, 28)); files.RowStyles.Add(new(SizeType.Percent, 100)); files.RowStyles.Add(new(SizeType.Absolute, 44));
         files.Controls.Add(Ui.Label("File MP3 e sottocartelle", false, 11), 0, 0);
-        list.Columns.Add("", 360); list.Columns.Add("", 220);
+        list.Columns.Add("", 330); list.Columns.Add("", 210);
         files.Controls.Add(list, 0, 1);
         listInfo.AutoSize = false; listInfo.Dock = DockStyle.Fill; listInfo.TextAlign = ContentAlignment.MiddleLeft;
         files.Controls.Add(Row(0, listInfo, openFolder), 0, 2);
@@ -150,7 +150,9 @@ sealed class MainForm : Form
         for (int i = 0; i < controls.Length; i++)
         {
             row.ColumnStyles.Add(i == stretch ? new(SizeType.Percent, 100) : new(SizeType.AutoSize));
-            controls[i].Anchor = i == stretch ? AnchorStyles.Left | AnchorStyles.Right : AnchorStyles.Left;
+            if (i != stretch) controls[i].Anchor = AnchorStyles.Left;
+            else if (controls[i] is Label) controls[i].Dock = DockStyle.Fill;
+            else controls[i].Anchor = AnchorStyles.Left | AnchorStyles.Right;
             row.Controls.Add(controls[i], i, 0);
         }
         return row;
@@ -253,11 +255,11 @@ sealed class MainForm : Form
     {
         var entry = Selected;
         openFolder.Enabled = entry is { Folder: true };
+        if (openFolder.Enabled) status.Text = L.Text("Apri la cartella con Invio o doppio clic.");
         var mp3 = entry is { Folder: false } ? entry.Path : null;
         if (mp3 == selectedMp3) return;
         StopPreview(); ClearDraft(); selectedMp3 = mp3;
-        if (entry is not null)
-            status.Text = L.Text(entry.Folder ? "Apri la cartella con Invio o doppio clic." : "Analizza l’MP3 selezionato per vedere le corsie proposte.");
+        if (mp3 is not null) status.Text = L.Text("Analizza l’MP3 selezionato per vedere le corsie proposte.");
         ShowPreview();
     }
 
