@@ -39,9 +39,9 @@ sealed class GuideForm : Form
         // DetectUrls is off, so any address inside the guide text stays plain text rather than
         // becoming a clickable link.
         var instructions = new RichTextBox { Dock = DockStyle.Fill, Font = Font, ReadOnly = true, BackColor = Color.White, ForeColor = Ui.Ink, BorderStyle = BorderStyle.FixedSingle, ScrollBars = RichTextBoxScrollBars.Vertical, DetectUrls = false, AccessibleName = L.Text("Guida operativa") };
-        // The bold font is disposed when the constructor returns. Every call to section below runs
-        // before that point.
-        using var sectionFont = new Font(Font, FontStyle.Bold);
+        // The bold font lives as long as the guide: Mono's RichTextBox measures its text with it
+        // again when the window is shown.
+        var sectionFont = new Font(Font, FontStyle.Bold);
         // Each call sets SelectionFont before AppendText so the appended text takes that font. The
         // title goes on its own line in bold, then the body follows in the form font and ends with
         // a blank line. Both strings go through L.Text before being appended.
