@@ -361,6 +361,7 @@ sealed class MainForm : Form
         lanes.Items.Clear();
         for (int i = 0; i < draft.Parts.Count; i++)
             lanes.Items.Add(L.Text("{0}  ·  {1} note", draft.Parts[i].Name, draft.Parts[i].Notes.Count), i >= checks.Length || checks[i]);
+        lanes.Invalidate();
     }
 
     void Busy(object? operation)
