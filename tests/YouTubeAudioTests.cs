@@ -44,18 +44,20 @@ public class YouTubeAudioTests
         var target = Path.Combine(folder, "out", "Prova brano 1.mp3");
         using var form = new ImportAudioForm(Path.Combine(folder, "out"));
         var timer = new System.Windows.Forms.Timer { Interval = 200 };
-        string? proposed = null; bool done = false; var clock = Stopwatch.StartNew();
+        string? proposed = null; bool done = false, clicked = false; var clock = Stopwatch.StartNew();
         timer.Tick += (_, _) => {
-            foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray())
+            if (!clicked && (clicked = true)) {
+                All(form).OfType<TextBox>().First().Text = "https://music.youtube.com/watch?v=" + Id;
+                All(form).OfType<Button>().First(button => button.Text == L.Text("Salva MP3…")).PerformClick();
+            }
+            foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form && open.Visible).ToArray())
                 if (All(open).OfType<ComboBox>().FirstOrDefault(box => box.DropDownStyle != ComboBoxStyle.DropDownList) is { } name) { proposed ??= name.Text; name.Text = target; ((Button)open.AcceptButton).PerformClick(); }
                 // Under Mono, Close on a message box can take the form with it: press the box's button instead.
                 else if (All(open).OfType<Button>().FirstOrDefault() is { } button) button.PerformClick();
                 else open.Close();
-            done = form.SavedFile is not null && Application.OpenForms.Count <= 1;
+            done = form.SavedFile is not null && !Application.OpenForms.Cast<Form>().Any(open => open != form && open.Visible);
         };
-        form.Show(); Application.DoEvents();
-        All(form).OfType<TextBox>().First().Text = "https://music.youtube.com/watch?v=" + Id;
-        All(form).OfType<Button>().First(button => button.Text == L.Text("Salva MP3…")).PerformClick(); timer.Start();
+        timer.Start(); form.Show();
         while (!done && clock.Elapsed.TotalSeconds < 60) { Application.DoEvents(); Thread.Sleep(10); }
         timer.Dispose();
         Assert.That(proposed, Is.EqualTo("Prova brano 1.mp3"));
