@@ -14,6 +14,13 @@ public class MidiEditorFormTests
         folder = Path.Combine(Path.GetTempPath(), "editor-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        // Mono's WinForms context posts through one static control, made on the first UI thread; an
+        // earlier test may have run on an STA thread that has ended, so the control is made again here.
+        var post = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        if (post?.GetValue(null) is Control { InvokeRequired: true })
+        {
+            var control = new Control(); control.CreateControl(); post.SetValue(null, control);
+        }
         midi = Path.Combine(folder, "Song.mid");
         var events = new MidiEventCollection(1, 480);
         events.AddTrack([new TempoEvent(500000, 0), new MetaEvent(MetaEventType.EndTrack, 0, 0)]);
@@ -275,7 +282,7 @@ public class MidiEditorFormTests
             var clock = System.Diagnostics.Stopwatch.StartNew();
             timer.Tick += (_, _) =>
             {
-                if (Application.OpenForms.OfType<SoundFontSearchForm>().FirstOrDefault() is not { } search) return;
+                if (Application.OpenForms.OfType<SoundFontSearchForm>().FirstOrDefault(open => open.Modal) is not { } search) return;
                 if (clock.Elapsed.TotalSeconds > 30) search.Close();
                 if (query is not null) return;
                 query = All(search).OfType<TextBox>().First().Text;
