@@ -2,11 +2,13 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Text;
 using NUnit.Framework;
+// Every test on one STA thread: Mono posts UI continuations through a control bound to the first
+// thread that made one, so a form on a later thread would never see them.
+[assembly: Apartment(ApartmentState.STA)]
 namespace MmmStudio.Tests;
 
 // Drives MainForm on the test thread: folders in a temp dir, settings under XDG_DATA_HOME (Mono's
 // LocalApplicationData, read once by Settings), MP3s made with ffmpeg, dialogs answered from a timer.
-[Apartment(ApartmentState.STA)]
 public class MainFormTests
 {
     string data = "", work = "", music = "", output = "";
