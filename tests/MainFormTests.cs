@@ -140,7 +140,10 @@ public class MainFormTests
         using var form = Open();
         Select(form, "Uno");
         Assert.That(Dialogs(Button(form, "Guida operativa"), dialog => dialog.Close()), Is.EqualTo(new[] { typeof(GuideForm) }));
-        Assert.That(Dialogs(Button(form, "Editor MIDI"), dialog => dialog.Close()), Is.EqualTo(new[] { typeof(MidiEditorForm) }));
+        string editor = "";
+        Assert.That(Dialogs(Button(form, "Editor MIDI"), dialog => { editor = Shown(dialog); dialog.Close(); }), Is.EqualTo(new[] { typeof(MidiEditorForm) }));
+        // The editor looks for the selected MP3's same-named MIDI.
+        Assert.That(editor, Does.Contain("Ricerca del MIDI con lo stesso nome…").Or.Contain("MIDI omonimo assente."));
         var round = All(form).OfType<Button>().Single(button => button.AccessibleName == L.Text("Area Amministratore"));
         // Closing the sign-in is a cancel, so the administrator area stays shut.
         Assert.That(Dialogs(round, dialog => dialog.Close()), Is.EqualTo(new[] { typeof(LoginForm) }));
