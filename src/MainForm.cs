@@ -534,8 +534,8 @@ sealed class SettingsForm : Form
         defaults.Click += (_, _) =>
         {
             // The same folders a first run starts with.
-            string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), mine = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
-            music.Text = Directory.Exists(mine) ? mine : documents; output.Text = documents; installation.Text = "";
+            var first = Settings.Defaults();
+            music.Text = first.Music; output.Text = first.Output; installation.Text = first.Installation;
         };
         save.Click += (_, _) =>
         {

@@ -51,7 +51,14 @@ sealed record Settings(
             }
         }
 
-        // First run: music comes from the Music folder; the results default to Documents.
+        return Defaults();
+    }
+
+    /// <summary>
+    /// First run: music comes from the Music folder; the results default to Documents.
+    /// </summary>
+    internal static Settings Defaults()
+    {
         string musicFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
         string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         // When the Music folder is missing, Documents serves as the music folder and as the output
