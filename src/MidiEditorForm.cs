@@ -278,7 +278,7 @@ internal sealed class MidiEditorForm : Form
 
     internal void LoadSoundFont(string path)
     {
-        try { UseOutput(new SoundFont(path), path); status.Text = L.Text("SoundFont caricato: {0}", Path.GetFileName(path)); }
+        try { UseOutput(SoundFontSamples.Load(path), path); status.Text = L.Text("SoundFont caricato: {0}", Path.GetFileName(path)); }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
             UseOutput(null, null);

@@ -3,6 +3,8 @@
  * synthesizer's state, while Read renders stereo float audio at 44100 Hz. The sync lock keeps
  * those calls from overlapping when they come from different threads.
  */
+using System.Runtime.InteropServices;
+using System.Text;
 using MeltySynth;
 using NAudio.Wave;
 
@@ -25,6 +27,33 @@ internal sealed class SoundFontSamples : ISampleProvider
 		synth = new Synthesizer(font, SampleRate);
 		hasDrums = font.Presets.Any(preset => preset.BankNumber >= 128);
 		hasMelody = font.Presets.Any(preset => preset.BankNumber < 128);
+	}
+
+	/// <summary>
+	/// Loads a SoundFont with MeltySynth, then copies the file's "smpl" chunk into the font's wave
+	/// data: Mono's BinaryReader.Read(Span) reads into a copy of the span, so MeltySynth's own read
+	/// leaves every sample at zero and the font silent.
+	/// </summary>
+	internal static SoundFont Load(string path)
+	{
+		var font = new SoundFont(path);
+		using var reader = new BinaryReader(File.OpenRead(path));
+		reader.BaseStream.Position = 12;
+		while (reader.BaseStream.Length - reader.BaseStream.Position >= 8)
+		{
+			string id = Encoding.ASCII.GetString(reader.ReadBytes(4));
+			int size = reader.ReadInt32();
+			// A LIST chunk's sub-chunks follow its 4-byte type, so the walk goes on inside it.
+			if (id == "LIST") { reader.ReadBytes(4); continue; }
+			if (id == "smpl")
+			{
+				Span<short> samples = MemoryMarshal.CreateSpan(ref MemoryMarshal.GetReference(font.WaveData), font.WaveData.Length);
+				reader.ReadBytes(Math.Min(size, samples.Length * 2)).AsSpan().CopyTo(MemoryMarshal.AsBytes(samples));
+				break;
+			}
+			reader.BaseStream.Position += size + (size & 1);
+		}
+		return font;
 	}
 
 	internal void Send(int message)

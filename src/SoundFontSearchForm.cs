@@ -225,7 +225,7 @@ internal static class SoundFontDownload {
             }
             // A full MeltySynth parse on the thread pool; malformed files throw, and the finally
             // removes the temporary file.
-            SoundFont loaded = await Task.Run(() => new SoundFont(temporary), token).ConfigureAwait(false);
+            SoundFont loaded = await Task.Run(() => SoundFontSamples.Load(temporary), token).ConfigureAwait(false);
             // The token given to Task.Run only prevents starting, so cancellation during parsing
             // is checked here.
             token.ThrowIfCancellationRequested();

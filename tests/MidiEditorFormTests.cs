@@ -195,7 +195,12 @@ public class MidiEditorFormTests
         Environment.SetEnvironmentVariable("MMMSTUDIO_WAVE_OUT", null);
         // The synthesizer's audio went to the wave output, and nothing to the Windows MIDI device.
         using (var reader = new NAudio.Wave.WaveFileReader(wave))
+        {
             Assert.That(reader.TotalTime.TotalSeconds, Is.GreaterThan(0.3));
+            float loudest = 0;
+            for (float[]? frame; (frame = reader.ReadNextSampleFrame()) != null;) loudest = Math.Max(loudest, frame.Max(Math.Abs));
+            Assert.That(loudest, Is.GreaterThan(0.01f), "the SoundFont's samples were heard");
+        }
         Assert.That(File.Exists(log), Is.False);
         using (var form = Editor())
         {
