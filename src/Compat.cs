@@ -40,6 +40,12 @@ namespace MmmStudio
         internal static Task<Stream> ReadAsStreamAsync(this HttpContent content, CancellationToken token) =>
             content.ReadAsStreamAsync();
 
+        // Mono finds xdg-open for a shell-executed address but never starts it (its fallback
+        // returns the error), so off Windows the address is handed to xdg-open itself.
+        internal static System.Diagnostics.Process? Start(System.Diagnostics.ProcessStartInfo info) =>
+            System.Diagnostics.Process.Start(!info.UseShellExecute || Environment.OSVersion.Platform == PlatformID.Win32NT ? info
+                : new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + info.FileName + "\"") { UseShellExecute = false });
+
         extension(File)
         {
             internal static void Move(string source, string target, bool overwrite)

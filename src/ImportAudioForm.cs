@@ -48,7 +48,7 @@ sealed class ImportAudioForm : Form
         var open = Ui.YouTubeButton("Apri YouTube Music", 192);
         // UseShellExecute lets the shell open the address in the default browser. If no handler is
         // available, the Win32Exception message is shown in the status line.
-        open.Click += (_, _) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://music.youtube.com/") { UseShellExecute = true }); } catch (System.ComponentModel.Win32Exception error) { status.Text = L.Text("Impossibile aprire il browser. ") + error.Message; } };
+        open.Click += (_, _) => { try { Compat.Start(new System.Diagnostics.ProcessStartInfo("https://music.youtube.com/") { UseShellExecute = true }); } catch (System.ComponentModel.Win32Exception error) { status.Text = L.Text("Impossibile aprire il browser. ") + error.Message; } };
         openRow.Controls.Add(open); root.Controls.Add(openRow, 0, 1);
         root.Controls.Add(Ui.Label("Copia il link da Condividi in YouTube Music e incollalo qui.", false), 0, 2);
         var linkRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };

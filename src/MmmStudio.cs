@@ -185,7 +185,7 @@ namespace MmmStudio
             {
                 // Shell execution hands the address to the system's default handler rather than
                 // starting it as a program.
-                try { Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }); }
+                try { Compat.Start(new ProcessStartInfo(address) { UseShellExecute = true }); }
                 catch (Win32Exception exception)
                 {
                     // The failure is shown as a warning owned by the form and titled with its

@@ -140,7 +140,7 @@ internal sealed class SoundFontSearchForm : Form {
             Clipboard.SetText(L.Text(prompt, query.Text.Trim()));
             // UseShellExecute lets the URL open in the default browser; the process handle is
             // disposed at once.
-            ProcessStartInfo site = new("https://chatgpt.com/") { UseShellExecute = true }; Process.Start(site)?.Dispose();
+            ProcessStartInfo site = new("https://chatgpt.com/") { UseShellExecute = true }; Compat.Start(site)?.Dispose();
             status.Text = L.Text("Richiesta copiata.");
         } catch (Exception ex) { status.Text = ex.Message; }
     }

@@ -278,7 +278,8 @@ public class MidiEditorFormTests
     {
         string music = Path.Combine(folder, "mp3");
         Directory.CreateDirectory(music);
-        string? query = null;
+        string? query = null, browser = Path.Combine(folder, "browser.log");
+        Environment.SetEnvironmentVariable("MMMSTUDIO_BROWSER_LOG", browser);
         var status = OverHttps(folder, TinySoundFont(), server =>
         {
             using var form = Editor(new Settings(music, folder, ""));
@@ -291,6 +292,7 @@ public class MidiEditorFormTests
                 if (clock.Elapsed.TotalSeconds > 30) search.Close();
                 if (query is not null) return;
                 query = All(search).OfType<TextBox>().First().Text;
+                All(search).OfType<Button>().Single(button => button.Text == L.Text("Copia richiesta e apri ChatGPT")).PerformClick();
                 All(search).OfType<TextBox>().Single(box => box.AccessibleName == L.Text("Link al file SoundFont")).Text = server + "/banks/Drums.sf2";
                 All(search).OfType<Button>().Single(button => button.Text == L.Text("Scarica e carica")).PerformClick();
             };
@@ -299,7 +301,9 @@ public class MidiEditorFormTests
             timer.Dispose();
             return form.Status;
         });
+        Environment.SetEnvironmentVariable("MMMSTUDIO_BROWSER_LOG", null);
         Assert.That(query, Is.EqualTo(L.Text("strumenti General MIDI")));
+        Assert.That(File.ReadAllLines(browser), Is.EqualTo(new[] { "https://chatgpt.com/" }), "the browser was sent to the AI site");
         Assert.That(status, Is.EqualTo(L.Text("SoundFont caricato: {0}", "Drums.sf2")));
         Assert.That(File.Exists(Path.Combine(music, "Drums.sf2")), Is.True);
     }
