@@ -434,7 +434,9 @@ internal sealed class MidiScoreView : Control
 		form.Controls.Add(layout);
 		form.AcceptButton = add;
 		form.CancelButton = cancel;
-		return form.ShowDialog(this) == DialogResult.OK ? (int)fret.Value : null;
+		if (form.ShowDialog(this) != DialogResult.OK) return null;
+		// Mono's NumericUpDown can leave Value behind the first typed edit, so the shown text counts.
+		return int.TryParse(fret.Text, out int typed) ? Math.Clamp(typed, 0, MaxFret) : (int)fret.Value;
 	}
 
 	protected override void Dispose(bool disposing)

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using NAudio.Midi;
 using NUnit.Framework;
 namespace MmmStudio.Tests;
@@ -75,6 +76,22 @@ public class MidiScoreViewTests {
         Assert.That(view.AddNoteAt(new Point(100, 100), 3), Is.Null);
     }
 
+    // Right-clicks the view, picks Aggiungi nota qui… and types the fret into the dialog's box, as a user does.
+    static void AddByMenu(MidiScoreView view, Point point, string fret) {
+        typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Right, 1, point.X, point.Y, 0) });
+        var menu = (ContextMenuStrip)typeof(MidiScoreView).GetField("menu", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view)!;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) => {
+            if (Application.OpenForms.OfType<Form>().FirstOrDefault(form => form.Modal) is not { } dialog) return;
+            timer.Stop();
+            dialog.Controls[0].Controls.OfType<NumericUpDown>().Single().Text = fret;
+            ((Button)dialog.AcceptButton).PerformClick();
+        };
+        timer.Start();
+        menu.Items[0].PerformClick();
+    }
+
     [Test] public void AddsAndDeletesNotesOfTheActiveTrack() {
         var document = Song((0, 480, 60));
         var notes = document.Tracks[1].Notes;
@@ -95,13 +112,16 @@ public class MidiScoreViewTests {
         Assert.That(tab.AddNoteAt(new Point(48, 106), 3)!.Pitch, Is.EqualTo(62));
         // Middle C, sharing tick 0 with D4, moves down to fret 5 on the G string.
         Assert.That(tab.NoteAt(new Point(48, 122)), Is.SameAs(notes[0]));
+        // Fret 5 typed in the right-click dialog on the G string, just past quarter 2, gives middle C there.
+        AddByMenu(tab, new Point(190, 122), "5");
+        Assert.That((notes[^1].Start, notes[^1].Pitch), Is.EqualTo((960L, 60)));
         // While playing, or with no active track, nothing is edited.
         tab.UpdatePosition(0, 0, 0, true);
         Assert.That(tab.AddNoteAt(new Point(48, 106), 3), Is.Null);
         Assert.That(tab.DeleteNoteAt(new Point(48, 122)), Is.False);
         score.SetTracks(document, document.Tracks, null);
         Assert.That(score.AddNoteAt(new Point(190, 120)), Is.Null);
-        Assert.That((notes.Count, changes), Is.EqualTo((2, 3)));
+        Assert.That((notes.Count, changes), Is.EqualTo((3, 4)));
     }
 
     [Test] public void DrawsBothViews() {
