@@ -184,6 +184,7 @@ internal sealed class MidiEditorForm : Form
         foreach (var track in opened.Tracks) tracks.Items.Add(track, selection?.CheckedTracks.Contains(track.Number) ?? true);
         tracks.SelectedIndex = opened.Tracks.FindIndex(track => track.Number == selection?.ActiveTrack) is int i and >= 0 ? i : opened.Tracks.Count > 0 ? 0 : -1;
         loading = false;
+        tracks.Invalidate();
         rangeStart = selection?.RangeStart ?? 0; rangeEnd = selection?.RangeEnd ?? opened.DurationSeconds(); offset = rangeStart;
         ShowTrack(); ChecksChanged();
         status.Text = L.Text("Aperto: {0}", Path.GetFileName(path));
