@@ -7,9 +7,9 @@ using System.Collections.Generic;
 namespace MmmStudio;
 
 record Note(double Beat, double Length, int Pitch, int Velocity);
-record Part(string Name, int Slot, List<Note> Notes, int? InstrumentProgram = null, bool Drum = false)
+record Part(string Name, int Slot, List<Note> Notes, int? InstrumentProgram = null, bool? Drum = null)
 {
-    internal bool IsPercussion => Drum || Slot is 0 or 3 or 4;
+    internal bool IsPercussion => Drum ?? Slot is 0 or 3 or 4;
     /// <summary>
     /// An explicit InstrumentProgram wins. Otherwise slot 1 gives 33, slot 2 gives 27, and any
     /// other slot gives 0.

@@ -46,4 +46,19 @@ public class MakerTests
         }
         finally { File.Delete(output); }
     }
+
+    [Test]
+    public void AnExplicitDrumFlagOverridesTheSlotDefault()
+    {
+        var draft = new Draft(120, 3, [new Part("Keys", 3, [new(0, 1, 60, 100)], Drum: false)]);
+        var output = Path.GetTempFileName();
+        try
+        {
+            Maker.Write(output, draft);
+            var sequence = Chunks(Chunks(File.ReadAllBytes(output), 0)[0].Body);
+            var events = Chunks(Chunks(sequence[1].Body, 0).Single().Body, 0).Where(c => c.Id == "mevt");
+            Assert.That(events.Select(c => c.Body[8]), Is.EqualTo(new byte[] { 0xC0, 0x90, 0x80 }));
+        }
+        finally { File.Delete(output); }
+    }
 }
