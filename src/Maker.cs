@@ -53,12 +53,12 @@ static class Maker {
         var length = checked((int)Math.Round(draft.Seconds * SampleRate));
         var tracks = Read(sequence.Single(c => c.Id == "LIST" && c.Type == "trks").Body, 4);
         var drum = tracks[0];
-        var static19 = tracks[2];
+        var melodicTrack = tracks[2];
         // Captured before the loop because the list entries at 2 and 3 are overwritten by rebuilt
         // tracks while later slots still need the template bodies.
-        var rackemptyquil = tracks[3];
+        var emptyTrack = tracks[3];
         // Extra slots take consecutive track indices from 3 upward, in slot visit order.
-        var sequenceMidiTracks = 3;
+        var nextTrack = 3;
         var midiProjects = new List<Chunk>();
 
         var paths = Read(root[1].Body, 4);
@@ -86,34 +86,34 @@ static class Maker {
             // Slot 0 is treated as drums even without a part.
             var drums = assigned?.IsPercussion == true || slot == 0;
             // e.g. parts in slots 4 and 6 with slot 3 empty get tracks 3 and 4.
-            var track = slot <= 2 ? slot : sequenceMidiTracks++;
+            var track = slot <= 2 ? slot : nextTrack++;
 
-            // Drums use track 0's body, slot 1 uses track 1, other slots below 5 use static19, and
-            // melodic slots of 5 and above use rackemptyquil.
-            var midi = Read((drums ? drum : slot >= 5 ? rackemptyquil : slot == 1 ? tracks[1] : static19).Body, 4);
-            // A fresh parse of static19 supplies the objs list, so the replacement below can find
-            // one and the added list is not shared.
-            if (slot >= 5 && !drums) midi.Add(Read(static19.Body, 4).Single(c => c.Id == "LIST" && c.Type == "objs"));
+            // Drums use track 0's body, slot 1 uses track 1, other slots below 5 use melodicTrack,
+            // and melodic slots of 5 and above use emptyTrack.
+            var midi = Read((drums ? drum : slot >= 5 ? emptyTrack : slot == 1 ? tracks[1] : melodicTrack).Body, 4);
+            // A fresh parse of melodicTrack supplies the objs list, so the replacement below can
+            // find one and the added list is not shared.
+            if (slot >= 5 && !drums) midi.Add(Read(melodicTrack.Body, 4).Single(c => c.Id == "LIST" && c.Type == "objs"));
             // An empty slot keeps its track but loses its objects.
             if (assigned == null) midi.RemoveAll(c => c.Id == "LIST" && c.Type == "objs");
             else {
                 // Each slot owns a pair of string ids, e.g. slot 3 uses 30 for the clip name and
                 // 31 for the instrument name.
-                var sample = 24 + slot * 2;
-                var palette = sample + 1;
+                var clipNameId = 24 + slot * 2;
+                var instrumentNameId = clipNameId + 1;
                 // e.g. "Electric Piano" becomes "Electric Pi.mid", at most 15 ASCII bytes.
                 var clip = assigned.Name.Length <= 11 ? assigned.Name + ".mid" : assigned.Name[..11] + ".mid";
-                AddString(sample, clip);
-                if (drums || slot >= 5) AddString(palette, assigned.Name);
+                AddString(clipNameId, clip);
+                if (drums || slot >= 5) AddString(instrumentNameId, assigned.Name);
 
                 if (drums || slot >= 5) {
-                    var track19 = midi.Single(c => c.Id == "trci").Body;
-                    Array.Clear(track19, 44, 28);
+                    var trackInfo = midi.Single(c => c.Id == "trci").Body;
+                    Array.Clear(trackInfo, 44, 28);
                     // At most 23 name bytes end at offset 66, leaving a zero byte at 67 and the id
                     // at 68 to 71, the last bytes of the 28 cleared.
                     var bytes = Encoding.ASCII.GetBytes(assigned.Name[..Math.Min(23, assigned.Name.Length)]);
-                    bytes.CopyTo(track19, 44);
-                    Put(track19, 45 + bytes.Length, palette);
+                    bytes.CopyTo(trackInfo, 44);
+                    Put(trackInfo, 45 + bytes.Length, instrumentNameId);
                 }
 
                 Replace(midi, c => c.Id == "LIST" && c.Type == "objs", c => {
@@ -131,7 +131,7 @@ static class Maker {
                         // to 20 of the 21 cleared bytes.
                         Array.Clear(c.Body, 120, 21);
                         name.CopyTo(c.Body, 120);
-                        Put(c.Body, 121 + name.Length, sample);
+                        Put(c.Body, 121 + name.Length, clipNameId);
                         Put(c.Body, 232, track);
                         Put(c.Body, 256, MidiId(slot));
                         return c;
@@ -141,7 +141,7 @@ static class Maker {
                         // Holds the name, a zero byte, the 4-byte id and four more zero bytes.
                         var filename = new byte[name.Length + 9];
                         name.CopyTo(filename, 0);
-                        Put(filename, name.Length + 1, sample);
+                        Put(filename, name.Length + 1, clipNameId);
                         return new("sfnm", filename);
                     });
                     // e.g. slot 5 writes 249.
@@ -151,7 +151,7 @@ static class Maker {
                     return new("LIST", Container("objs", objects));
                 });
                 // One mprj entry per part, in slot visit order.
-                midiProjects.Add(MidiProject(assigned, draft.Tempo, sample, clip));
+                midiProjects.Add(MidiProject(assigned, draft.Tempo, clipNameId, clip));
             }
             Chunk trackChunk = new("LIST", Container("trck", midi));
             if (track < TemplateTrackCount) tracks[track] = trackChunk;
