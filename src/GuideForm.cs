@@ -85,7 +85,7 @@ sealed class GuideForm : Form
         // each other.
         var linkRow = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Left, WrapContents = false };
         linkRow.Controls.Add(Ui.WebLink(this, "Orbis Labs", "https://www.orbis-labs.example/"));
-        linkRow.Controls.Add(Ui.WebLink(this, "Info Music Maker (MAGIX)", "https://www.magix.com/us/music-editing/music-maker/"));
+        linkRow.Controls.Add(Ui.WebLink(this, "Info Music Maker (MAGIX)", Ui.MusicMakerWebsite));
         linkRow.Controls.Add(Ui.WebLink(this, "GeneralUser GS", "https://generaluser-gs.example/generaluser"));
         links.Controls.Add(linkRow, 0, 0);
         var close = Ui.Button("Chiudi", 105);

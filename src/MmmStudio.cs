@@ -17,22 +17,8 @@ namespace MmmStudio
     /// switches.
     /// </summary>
     internal readonly record struct StaffLength(double Quarters, int Flags, int Dots,
-        bool Hollow, bool Stem, bool Breve = false, bool Triplet = false) : IEquatable<StaffLength>
+        bool Hollow, bool Stem, bool Breve = false, bool Triplet = false)
     {
-        public double Quarters { get; init; } = Quarters;
-
-        public int Flags { get; init; } = Flags;
-
-        public int Dots { get; init; } = Dots;
-
-        public bool Hollow { get; init; } = Hollow;
-
-        public bool Stem { get; init; } = Stem;
-
-        public bool Breve { get; init; } = Breve;
-
-        public bool Triplet { get; init; } = Triplet;
-
         /// <summary>
         /// Sorted longest first, which both the first-match search and the greedy split in `For`
         /// rely on.
@@ -44,7 +30,7 @@ namespace MmmStudio
             double quarters = (double)duration / division;
             // The tolerance is just over half a tick, capped at 0.004 quarters; at division 480 it
             // is about 0.00106, while at division 96 the cap applies.
-            double tolerance = Math.Min(0.004, (double).51 / division);
+            double tolerance = Math.Min(0.004, .51 / division);
             foreach (var value in Standard)
                 if (Math.Abs(value.Quarters - quarters) <= tolerance) return [value];
             // Only undotted stemmed values can become triplets, so the whole note and the breve
