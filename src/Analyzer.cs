@@ -180,11 +180,11 @@ internal static class Analyzer
         // whole track, which steadies the pitch path.
         float[] Features(Frame f) => f.Bass.Select((a, i) => (float)(Math.Log(1 + 1000 * a) + .22 * global[i] / Math.Max(1e-6, registerMax))).ToArray();
         // One slot per half beat, so 60 beats gives 120 slots.
-        int pairs = (int)Math.Ceiling(count * 2);
-        var features = new float[pairs][]; for (int a = 0; a < pairs; a++) features[a] = Features(Sample(frames, phase + (a * .5 + .21) * beatSec));
+        int slots = (int)Math.Ceiling(count * 2);
+        var features = new float[slots][]; for (int a = 0; a < slots; a++) features[a] = Features(Sample(frames, phase + (a * .5 + .21) * beatSec));
         var stable = FollowBass(features);
-        bool[] bassActive = new bool[pairs];
-        for (int a = 0; a < pairs; a++)
+        bool[] bassActive = new bool[slots];
+        for (int a = 0; a < slots; a++)
         {
             double beat = a * .5; if (beat >= count) break;
             var current = Sample(frames, phase + (beat + .11) * beatSec);
@@ -240,14 +240,14 @@ internal static class Analyzer
     private static int[] FollowBass(float[][] features)
     {
         var best = new float[BassCount]; var back = new byte[features.Length, BassCount];
-        const float spread = .25F, radius = .032F;
+        const float changeCost = .25F, semitoneCost = .032F;
         for (int a = 0; a < features.Length; a++)
         {
             float[] current = new float[BassCount];
             for (int j = 0; j < BassCount; j++)
             {
                 float value = float.NegativeInfinity; int previous = 0;
-                for (int k = 0; k < BassCount; k++) { float candidate = best[k] - (j == k ? 0 : spread + Math.Abs(k - j) * radius); if (candidate > value) { value = candidate; previous = k; } }
+                for (int k = 0; k < BassCount; k++) { float candidate = best[k] - (j == k ? 0 : changeCost + Math.Abs(k - j) * semitoneCost); if (candidate > value) { value = candidate; previous = k; } }
                 current[j] = value + features[a][j]; back[a, j] = (byte)previous;
             }
             best = current;
@@ -273,5 +273,5 @@ internal static class Analyzer
     /// Uses the lower-index rank, so with 100 values a fraction of 0.8 returns the value at index
     /// 79.
     /// </summary>
-    private static float Quantile(IEnumerable<float> values, double fraction) { float[] o = values.Order().ToArray(); return o[(int)((o.Length - 1) * fraction)]; }
+    private static float Quantile(IEnumerable<float> values, double fraction) { float[] sorted = values.Order().ToArray(); return sorted[(int)((sorted.Length - 1) * fraction)]; }
 }
