@@ -62,8 +62,8 @@ internal sealed class MidiEditorForm : Form
 
         var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
         body.ColumnStyles.Add(new(SizeType.Absolute, 260)); body.ColumnStyles.Add(new(SizeType.Absolute, 430)); body.ColumnStyles.Add(new(SizeType.Percent, 100));
-        var left = Column(Ui.Label("Tracce da riprodurre"), all, tracks, Row(Ui.Button("Elimina traccia", 150)));
-        var deleteTrack = (Button)((FlowLayoutPanel)left.Controls[3]).Controls[0];
+        var deleteTrack = Ui.Button("Elimina traccia", 150);
+        var left = Column(Ui.Label("Tracce da riprodurre"), all, tracks, Row(deleteTrack));
         grid.Columns.Add(Column("Inizio (tick)", nameof(MidiEditorNote.Start))); grid.Columns.Add(Column("Durata (tick)", nameof(MidiEditorNote.Duration)));
         grid.Columns.Add(Column("Nota MIDI", nameof(MidiEditorNote.Pitch))); grid.Columns.Add(Column("Intensità", nameof(MidiEditorNote.Velocity)));
         grid.Columns.Add(Column("Canale", nameof(MidiEditorNote.Channel)));
